@@ -32,6 +32,7 @@ using WinKee.Common;
 using WinKee.Dialogs;
 using WinKee.Models;
 using WinKee.Pages;
+using UnhandledExceptionEventArgs = Windows.UI.Xaml.UnhandledExceptionEventArgs;
 
 // The Blank Application template is documented at http://go.microsoft.com/fwlink/?LinkId=391641
 
@@ -94,7 +95,7 @@ namespace WinKee
             // the frame.
             if (RootFrame.Content == null)
             {
-                RootFrame.Navigate(typeof(MainPage), e.Arguments);
+                RootFrame.Navigate(typeof(Pages.MainPage), e.Arguments);
             }
 
             // Type to suspension list warning.
@@ -166,7 +167,7 @@ namespace WinKee
                     // The parameter has the form "name|base64", for example "db.kdbx|AAEC" for a
                     // three-byte file. Base64 never contains '|', so splitting on the last '|'
                     // keeps any '|' in the file name.
-                    RootFrame.Navigate(typeof(MainPage), file.Name + '|' + base64);
+                    RootFrame.Navigate(typeof(Pages.MainPage), file.Name + '|' + base64);
                     Window.Current.Activate();
                 }
             }
@@ -251,9 +252,9 @@ namespace WinKee
         {
 
             // Back handler registration
-            if (RootFrame.CurrentSourcePageType == typeof(DatabasePage))
+            if (RootFrame.CurrentSourcePageType == typeof(Pages.DatabasePage))
             {
-                var page = RootFrame.Content as DatabasePage;
+                var page = RootFrame.Content as Pages.DatabasePage;
                 if (page != null)
                 {
                     // Removing the handler before adding it keeps the back button from being
@@ -270,7 +271,7 @@ namespace WinKee
             try
             {
                 // No PIN is asked for on the start page, because no database is open there.
-                if (RootFrame.CurrentSourcePageType == typeof(MainPage))
+                if (RootFrame.CurrentSourcePageType == typeof(Pages.MainPage))
                 {
                     return;
                 }

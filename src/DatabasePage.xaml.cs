@@ -11,6 +11,7 @@ using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Navigation;
 using WinKee.Common;
 using WinKee.Models;
+using WinKee.Pages;
 
 namespace WinKee
 {

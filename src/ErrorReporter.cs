@@ -1,3 +1,4 @@
+using System;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.Email;
 

@@ -34,6 +34,7 @@ using Windows.UI.Xaml.Media.Imaging;
 using Windows.UI.Xaml.Navigation;
 using WinKee.Common;
 using WinKee.Models;
+using WinKee.Pages;
 using CompositeKey = WinKeeLib.Keys.CompositeKey;
 using InvalidCompositeKeyException = WinKeeLib.Keys.InvalidCompositeKeyException;
 
@@ -50,6 +51,24 @@ namespace WinKee
         /// Number of key encryption rounds in the benchmark.
         /// </summary>
         private const long KeyBenchmarkRounds = 10000;
+
+        public MainPage()
+        {
+            InitializeComponent();
+
+            navigationHelper = new NavigationHelper(this);
+
+            SelectDatabaseCommand = new RelayCommand(SelectDatabaseAction);
+            AddKeyfileCommand = new RelayCommand(AddKeyfileAction);
+            RemoveKeyfileCommand = new RelayCommand(RemoveKeyfileAction);
+            OpenCommand = new RelayCommand(OpenAction);
+            CancelCommand = new RelayCommand(CancelAction);
+            ShowAboutCommand = new RelayCommand(ShowAboutAction);
+
+            Loaded += OnLoaded;
+            // OpenAction removes this handler before it leaves the page.
+            HardwareButtons.BackPressed += HardwareButtonsOnBackPressed;
+        }
 
         #region Fields
 

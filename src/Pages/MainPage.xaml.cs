@@ -56,6 +56,28 @@ namespace WinKee.Pages
         private double estimatedOpeningTime;
         private List<Tuple<string, string>> recentFiles;
 
+        public MainPage()
+        {
+            InitializeComponent();
+
+            navigationHelper = new NavigationHelper(this);
+
+            SelectDatabaseCommand = new RelayCommand(SelectDatabaseAction);
+            AddKeyfileCommand = new RelayCommand(AddKeyfileAction);
+            RemoveKeyfileCommand = new RelayCommand(RemoveKeyfileAction);
+            OpenCommand = new RelayCommand(OpenAction);
+            CancelCommand = new RelayCommand(CancelAction);
+            ShowAboutCommand = new RelayCommand(ShowAboutAction);
+
+            // Item1 is the token of the recently used file, Item2 the name stored with it.
+            if (ApplicationData.Current.LocalSettings.ReadSetting(Definitions.UseMRUSettingKey, false))
+                RecentFiles = StorageApplicationPermissions.MostRecentlyUsedList.Entries.Select(en => Tuple.Create(en.Token, en.Metadata)).ToList();
+
+            Loaded += OnLoaded;
+            // OpenAction removes this handler before it leaves the page.
+            HardwareButtons.BackPressed += HardwareButtonsOnBackPressed;
+        }
+
         public List<Tuple<string, string>> RecentFiles
         {
             get { return recentFiles; }

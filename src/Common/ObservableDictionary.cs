@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace WinKee.Common
+{
+    /// <summary>
+    /// The view model of a basic page: values by name.
+    /// </summary>
+    public class ObservableDictionary : Dictionary<string, object>
+    {
+    }
+}
