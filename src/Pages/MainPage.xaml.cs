@@ -719,6 +719,8 @@ namespace WinKee.Pages
 
         private void ShowAboutAction()
         {
+            // Detached like in OpenAction, so the back button on the about page goes back.
+            HardwareButtons.BackPressed -= HardwareButtonsOnBackPressed;
             Frame.Navigate(typeof (AboutPage));
         }
 

@@ -258,8 +258,12 @@ namespace Windows.UI.Xaml.Controls
 
     public class Control : FrameworkElement
     {
+        /// <summary>The control that has the focus.</summary>
+        internal static Control Focused;
+
         public bool Focus(FocusState value)
         {
+            Focused = this;
             OnFocus();
             return true;
         }
@@ -351,6 +355,13 @@ namespace Windows.UI.Xaml.Controls
         public string Text { get; set; }
 
         public Brush Foreground { get; set; }
+    }
+
+    public class ProgressBar : Control
+    {
+        public double Value { get; set; }
+
+        public double Maximum { get; set; } = 100;
     }
 
     public class TextBox : Control

@@ -348,7 +348,7 @@ namespace WindowsPhone
                 if (dialog is MessageDialog)
                 {
                     var message = (MessageDialog)dialog;
-                    screen.lines.Add("== dialog: " + message.Title + " ==");
+                    screen.lines.Add(string.IsNullOrEmpty(message.Title) ? "== dialog ==" : "== dialog: " + message.Title + " ==");
                     screen.lines.Add("  " + message.Content);
                     var commands = message.Commands.Count == 0 ? new List<IUICommand> { null } : message.Commands.ToList();
                     screen.lines.Add("  " + string.Join(" ", commands.Select(c => "[" + (c == null ? "close" : c.Label) + "]")));
@@ -417,7 +417,7 @@ namespace WindowsPhone
                 else if (element is TextBox)
                 {
                     var box = (TextBox)element;
-                    lines.Add(indent + "[" + box.Name + ": " + box.Text + "]" + (box.IsSelected && box.Text.Length > 0 ? " (selected)" : string.Empty));
+                    lines.Add(indent + "[" + box.Name + ": " + box.Text + "]" + (box.IsSelected && box == Control.Focused && box.Text.Length > 0 ? " (selected)" : string.Empty));
                     Field(box, active);
                 }
                 else if (element is PasswordBox)
@@ -425,6 +425,12 @@ namespace WindowsPhone
                     var box = (PasswordBox)element;
                     lines.Add(indent + "[" + box.Name + ": " + new string('*', box.Password.Length) + "]");
                     Field(box, active);
+                }
+                else if (element is ProgressBar)
+                {
+                    var bar = (ProgressBar)element;
+                    var filled = (int)Math.Round(10 * Math.Min(bar.Value / bar.Maximum, 1));
+                    lines.Add(indent + "[" + new string('#', filled) + new string('.', 10 - filled) + "]");
                 }
                 else if (element is CheckBox)
                 {
