@@ -106,6 +106,10 @@ namespace WinKee.Pages
         public ICommand ToListViewCommand { get; private set; }
         public PasswordGroup RootGroup { get; private set; }
 
+        public Visibility UsernameVisibility { get; private set; }
+        public Visibility ColoredTitleVisibility { get; private set; }
+        public Visibility PlainTitleVisibility { get; private set; }
+
         public IList<object> CurrentItems
         {
             get
@@ -274,6 +278,13 @@ namespace WinKee.Pages
                 var top = folderGroups[0];
                 SetCurrentItems(top);
             }
+
+            // The lists show user names and entry colours only when the settings are on.
+            var settings = ApplicationData.Current.LocalSettings;
+            UsernameVisibility = settings.ReadSetting(Definitions.DisplayUsernamesInListSettingKey, false) ? Visibility.Visible : Visibility.Collapsed;
+            var useEntryColors = settings.ReadSetting(Definitions.UseEntryColorsSettingKey, false);
+            ColoredTitleVisibility = useEntryColors ? Visibility.Visible : Visibility.Collapsed;
+            PlainTitleVisibility = useEntryColors ? Visibility.Collapsed : Visibility.Visible;
 
             SetBreadcrumb();
             FilterCollection();

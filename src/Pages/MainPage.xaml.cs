@@ -74,8 +74,10 @@ namespace WinKee.Pages
                 RecentFiles = StorageApplicationPermissions.MostRecentlyUsedList.Entries.Select(en => Tuple.Create(en.Token, en.Metadata)).ToList();
 
             Loaded += OnLoaded;
-            // OpenAction removes this handler before it leaves the page.
+            // The handler is removed when another page replaces this one, so the back button
+            // there does not close the app.
             HardwareButtons.BackPressed += HardwareButtonsOnBackPressed;
+            Unloaded += (sender, e) => HardwareButtons.BackPressed -= HardwareButtonsOnBackPressed;
         }
 
         public List<Tuple<string, string>> RecentFiles
@@ -719,8 +721,6 @@ namespace WinKee.Pages
 
         private void ShowAboutAction()
         {
-            // Detached like in OpenAction, so the back button on the about page goes back.
-            HardwareButtons.BackPressed -= HardwareButtonsOnBackPressed;
             Frame.Navigate(typeof (AboutPage));
         }
 

@@ -228,6 +228,10 @@ namespace WindowsPhone
                         {
                             binding.Source = FindResource(MarkupExtension.Parse(pair.Value).Argument, ancestors);
                         }
+                        else if (pair.Key == "ElementName")
+                        {
+                            binding.ElementName = pair.Value;
+                        }
                         else if (pair.Key == "RelativeSource")
                         {
                             binding.Self = true;
@@ -344,6 +348,8 @@ namespace Windows.UI.Xaml
 
         public bool Self { get; set; }
 
+        public string ElementName { get; set; }
+
         /// <summary>Refreshes the bindings of an element and everything below it.</summary>
         public static void RefreshTree(FrameworkElement root)
         {
@@ -398,7 +404,8 @@ namespace Windows.UI.Xaml
         /// <summary>Follows the first count steps of the path, listening to each object passed.</summary>
         private object Resolve(int count)
         {
-            var value = Source ?? (Self ? target : (target as FrameworkElement)?.DataContext);
+            var element = target as FrameworkElement;
+            var value = Source ?? (Self ? target : ElementName != null ? element.FindName(ElementName) : element?.DataContext);
             foreach (var part in Parts().Take(count))
             {
                 if (value == null)
