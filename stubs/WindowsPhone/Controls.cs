@@ -19,9 +19,7 @@ namespace Windows.UI.Core
 {
     public enum CoreDispatcherPriority
     {
-        Low = -1,
-        Normal = 0,
-        High = 1
+        Normal
     }
 
     public delegate void DispatchedHandler();

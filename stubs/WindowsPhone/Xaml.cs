@@ -30,9 +30,7 @@ namespace Windows.UI.Xaml
 
     public enum FocusState
     {
-        Unfocused,
         Pointer,
-        Keyboard,
         Programmatic
     }
 
