@@ -407,8 +407,9 @@ namespace WinKee.Pages
             // Base64. Without a parameter the page starts in the plain picker state.
             if (!string.IsNullOrEmpty(prm))
             {
-                // Get the two file parameters
-                var arr = prm.Split('|');
+                // Get the two file parameters, split at the last '|' as App writes them
+                var split = prm.LastIndexOf('|');
+                var arr = new[] { prm.Substring(0, split), prm.Substring(split + 1) };
                 IsAddKeyfileVisible = Visibility.Visible;
                 IsUnlockVisible = Visibility.Visible;
 
