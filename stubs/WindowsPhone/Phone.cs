@@ -284,22 +284,6 @@ namespace WindowsPhone
                 Queue.Add(() => d(state));
             }
 
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (Thread.CurrentThread == uiThread)
-                {
-                    d(state);
-                    return;
-                }
-                var done = new ManualResetEventSlim();
-                Post(_ =>
-                {
-                    d(state);
-                    done.Set();
-                }, null);
-                done.Wait();
-            }
-
             public override void OperationStarted()
             {
                 Interlocked.Increment(ref operations);
