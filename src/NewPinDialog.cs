@@ -26,8 +26,8 @@ namespace WinKee
             }
             else
             {
-                await new MessageDialog("The password and password confirmation do not match.", "Password mismatch").ShowAsync();
                 args.Cancel = true;
+                await new MessageDialog("The password and password confirmation do not match.", "Password mismatch").ShowAsync();
             }
         }
 

@@ -326,7 +326,7 @@ namespace WinKee.Pages
             // Key transform benchmark
             var keyBenchmarkStopwatch = new Stopwatch();
             // The stopwatch is started and stopped around each run without a reset, so
-            // ElapsedTicks sums all ten runs and is divided by 10 later to get the average per
+            // Elapsed sums all ten runs and is divided by 10 later to get the average per
             // KeyBenchmarkRounds.
             for (var i = 0; i < 10; i++)
             {
@@ -350,7 +350,7 @@ namespace WinKee.Pages
                 // average of 500000 ticks per 10000 rounds gives 3000000 ticks, so 0.3 seconds.
                 // The division is between two longs and truncates, so fewer rounds than
                 // KeyBenchmarkRounds yields zero.
-                var t = new TimeSpan(KeyTransformationRounds / KeyBenchmarkRounds * (keyBenchmarkStopwatch.ElapsedTicks / 10));
+                var t = new TimeSpan(KeyTransformationRounds / KeyBenchmarkRounds * (keyBenchmarkStopwatch.Elapsed.Ticks / 10));
                 var totalSeconds = t.TotalSeconds;
                 // Adds ten percent on top of the measured estimate and rounds to two decimals, so
                 // 2.0 seconds is shown as 2.2.

@@ -171,15 +171,15 @@ namespace WinKee.Tests
         public void Job13SettingsPinOnMismatchAndOff()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "tap settings", "tap RequiresPinToggleSwitch", "type pin 1234",
-                "type pinReentry 1235", "tap ok", "tap close", "tap RequiresPinToggleSwitch", "type pin 1234", "type pinReentry 1234",
+                "type pinReentry 1235", "tap ok", "tap close", "type pinReentry 1234",
                 "tap ok", "tap RequiresPinToggleSwitch", "tap no", "tap RequiresPinToggleSwitch", "tap yes");
             Assert.Contains("RequiresPinToggleSwitch: On", phone.After("tap RequiresPinToggleSwitch", 1));
             Assert.Contains("== dialog ==\n  [pin: ]\n  [pinReentry: ]\n  [ok] [cancel]", phone.After("tap RequiresPinToggleSwitch", 1));
-            Assert.Contains("RequiresPinToggleSwitch: Off", phone.After("tap ok", 1));
             Assert.Contains("== dialog: Password mismatch ==", phone.After("tap ok", 1));
+            Assert.Contains("== dialog ==\n  [pin: 1234]\n  [pinReentry: 1235]\n", phone.After("tap close"));
             Assert.Contains("RequiresPinToggleSwitch: On", phone.After("tap ok"));
             Assert.DoesNotContain("dialog", phone.After("tap ok"));
-            Assert.Contains("== dialog: WinKee - remove app password ==", phone.After("tap RequiresPinToggleSwitch", 3));
+            Assert.Contains("== dialog: WinKee - remove app password ==", phone.After("tap RequiresPinToggleSwitch", 2));
             Assert.Contains("RequiresPinToggleSwitch: On", phone.After("tap no"));
             Assert.Contains("RequiresPinToggleSwitch: Off", phone.After("tap yes"));
         }
