@@ -93,26 +93,15 @@ namespace Windows.ApplicationModel
 
 namespace Windows.ApplicationModel.Activation
 {
-    public enum ActivationKind
-    {
-        Launch = 0,
-        File = 3,
-        PickFileContinuation = 1002,
-    }
-
     public enum ApplicationExecutionState
     {
         NotRunning = 0,
         Running = 1,
-        Suspended = 2,
         Terminated = 3,
-        ClosedByUser = 4,
     }
 
     public interface IActivatedEventArgs
     {
-        ActivationKind Kind { get; }
-
         ApplicationExecutionState PreviousExecutionState { get; }
     }
 
@@ -133,11 +122,6 @@ namespace Windows.ApplicationModel.Activation
             get { return ""; }
         }
 
-        public ActivationKind Kind
-        {
-            get { return ActivationKind.Launch; }
-        }
-
         public ApplicationExecutionState PreviousExecutionState { get; private set; }
     }
 
@@ -150,11 +134,6 @@ namespace Windows.ApplicationModel.Activation
         }
 
         public IReadOnlyList<IStorageItem> Files { get; private set; }
-
-        public ActivationKind Kind
-        {
-            get { return ActivationKind.File; }
-        }
 
         public ApplicationExecutionState PreviousExecutionState
         {
@@ -174,11 +153,6 @@ namespace Windows.ApplicationModel.Activation
         public IReadOnlyList<StorageFile> Files { get; private set; }
 
         public ValueSet ContinuationData { get; private set; }
-
-        public ActivationKind Kind
-        {
-            get { return ActivationKind.PickFileContinuation; }
-        }
 
         public ApplicationExecutionState PreviousExecutionState
         {

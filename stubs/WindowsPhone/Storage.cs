@@ -95,31 +95,15 @@ namespace Windows.Storage
 
     public sealed class ApplicationData
     {
-        private static ApplicationData current;
-
         private ApplicationData(string folder)
         {
-            Folder = folder;
             LocalSettings = new ApplicationDataContainer(new ApplicationDataContainerSettings(Path.Combine(folder, "settings.json")));
             LocalFolder = new StorageFolder(Path.Combine(folder, "LocalState"));
             TemporaryFolder = new StorageFolder(Path.Combine(folder, "TempState"));
         }
 
-        /// <summary>The app data in the phone's app data folder, loaded again if that folder changes.</summary>
-        public static ApplicationData Current
-        {
-            get
-            {
-                var folder = Shell.AppData;
-                if (current == null || current.Folder != folder)
-                {
-                    current = new ApplicationData(folder);
-                }
-                return current;
-            }
-        }
-
-        internal string Folder { get; private set; }
+        /// <summary>The app data in the phone's app data folder.</summary>
+        public static ApplicationData Current { get; } = new ApplicationData(Shell.AppData);
 
         public ApplicationDataContainer LocalSettings { get; private set; }
 
