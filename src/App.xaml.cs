@@ -47,7 +47,7 @@ namespace WinKee
         /// Allows one holder at a time, so a file-open activation and the resume PIN check do not
         /// run together on the shared root frame.
         /// </summary>
-        private static readonly Semaphore Semaphore = new Semaphore(1,1);
+        private static readonly SemaphoreSlim Semaphore = new SemaphoreSlim(1,1);
 
         /// <summary>
         /// Initializes the singleton Application object.  This is the first line of authored code
@@ -75,9 +75,9 @@ namespace WinKee
         protected override async void OnLaunched(LaunchActivatedEventArgs e)
         {
             this.CreateRootFrame();
-            // Saved state is restored only after a suspension or termination. If the app was
-            // already running, its frame still holds live pages.
-            if (e.PreviousExecutionState != ApplicationExecutionState.Running)
+            // Saved state is restored only after the system terminated the suspended app. If the
+            // app was running, its frame still holds live pages; a fresh start begins anew.
+            if (e.PreviousExecutionState == ApplicationExecutionState.Terminated)
             {
                 try
                 {
@@ -114,7 +114,7 @@ namespace WinKee
             // The frame must exist before restoring, because the suspension manager restores into
             // the frames registered with it.
             this.CreateRootFrame();
-            if (e.PreviousExecutionState != ApplicationExecutionState.Running)
+            if (e.PreviousExecutionState == ApplicationExecutionState.Terminated)
             {
                 try
                 {
@@ -139,9 +139,10 @@ namespace WinKee
             Window.Current.Activate();
         }
 
-        protected override void OnFileActivated(FileActivatedEventArgs e)
+        protected override async void OnFileActivated(FileActivatedEventArgs e)
         {
-            Semaphore.WaitOne();
+            // Waiting without blocking lets a resume PIN dialog that holds the semaphore finish.
+            await Semaphore.WaitAsync();
             try
             {
                 // An activation with no files leaves the app as it is.
@@ -267,7 +268,7 @@ namespace WinKee
             // The short delay gives the resumed UI time to settle before the PIN dialog can be
             // shown.
             await Task.Delay(250);
-            Semaphore.WaitOne();
+            await Semaphore.WaitAsync();
             try
             {
                 // No PIN is asked for on the start page, because no database is open there.

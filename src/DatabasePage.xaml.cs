@@ -156,15 +156,15 @@ namespace WinKee
             Application.Current.Exit();
         }
 
-        private void NavigationHelperLoadState(object sender, LoadStateEventArgs e)
+        private async void NavigationHelperLoadState(object sender, LoadStateEventArgs e)
         {
             // Retrieve database
             var db = e.NavigationParameter as string;
             if (string.IsNullOrEmpty(db))
             {
-                // Blocking on the dialog keeps Exit from running before the user has seen the
-                // message.
-                new MessageDialog("No database provided on navigation to DatabasePage. Application will terminate.").ShowAsync().AsTask().Wait();
+                // Awaiting the dialog keeps Exit from running before the user has seen the message,
+                // without blocking the UI thread that shows it.
+                await new MessageDialog("No database provided on navigation to DatabasePage. Application will terminate.").ShowAsync();
                 Application.Current.Exit();
                 return;
             }

@@ -318,6 +318,9 @@ namespace WinKee
                     // FileStream must be assigned before OpenDatabaseStream, which reads the
                     // header from it.
                     IRandomAccessStream stream = await newFile.OpenAsync(FileAccessMode.Read);
+                    // A database picked before is released.
+                    if (FileStream != null)
+                        FileStream.Dispose();
                     FileStream = stream;
                     OpenDatabaseStream();
                     break;
@@ -325,6 +328,8 @@ namespace WinKee
                 case ("AddKeyfiles"):
                     KeyfileName = args.Files[0].Name;
                     KeyfilePath = args.Files[0].Path;
+                    if (KeyfileStream != null)
+                        KeyfileStream.Dispose();
                     KeyfileStream = await args.Files[0].OpenAsync(FileAccessMode.Read);
                     IsRemoveKeyfileVisible = Visibility.Visible;
                     break;
@@ -350,11 +355,11 @@ namespace WinKee
                 KeyTransformationRounds = (long)localDb.KeyEncryptionRounds;
                 // The stopwatch is never reset, so Elapsed covers all ten benchmark runs, and
                 // dividing its ticks by 10 gives the average ticks for one run of
-                // KeyBenchmarkRounds. The round ratio is integer division, so it truncates.
-                // Example: 60,000 rounds gives a ratio of 6; a total of 2 s is 20,000,000 ticks,
-                // or 2,000,000 per run; 6 × 2,000,000 ticks is 1.2 s. Below 10,000 rounds the
-                // ratio is 0, and so is the estimate.
-                double seconds = new TimeSpan(KeyTransformationRounds / KeyBenchmarkRounds * (stopwatch.Elapsed.Ticks / 10L)).TotalSeconds;
+                // KeyBenchmarkRounds. The round ratio is divided as a double, so it keeps its
+                // fraction. Example: 60,000 rounds gives a ratio of 6; a total of 2 s is
+                // 20,000,000 ticks, or 2,000,000 per run; 6 × 2,000,000 ticks is 1.2 s. 6,000
+                // rounds give a ratio of 0.6 and 0.12 s.
+                double seconds = new TimeSpan((long)((double)KeyTransformationRounds / KeyBenchmarkRounds * (stopwatch.Elapsed.Ticks / 10L))).TotalSeconds;
                 // Adds a 10% margin and rounds to two decimals, so 1.2 s becomes 1.32.
                 EstimatedOpeningTime = Math.Round(seconds + seconds / 10d, 2);
                 if (DisplayPassword)
@@ -722,7 +727,9 @@ namespace WinKee
         void RemoveKeyfileAction()
         {
             // Clearing the stream is what drops the key file from the next unlock, because
-            // OpenAction checks KeyfileStream for null.
+            // OpenAction checks KeyfileStream for null. The stream is released first.
+            if (KeyfileStream != null)
+                KeyfileStream.Dispose();
             KeyfileStream = null;
             KeyfileName = string.Empty;
             KeyfilePath = string.Empty;

@@ -82,9 +82,10 @@ namespace WinKee
                 MessageDialog confirmRemoveDialog = new MessageDialog("Are you sure you want to remove the application password?", "WinKee - remove app password");
                 confirmRemoveDialog.Commands.Add(new UICommand("yes", ConfirmRemovePin));
                 confirmRemoveDialog.Commands.Add(new UICommand("no", CancelRemovePin));
-                // State changes only happen in the two command callbacks below, not after
-                // ShowAsync returns.
+                // Settings change only in the two command callbacks below; after ShowAsync returns,
+                // the switch is set back to match them, also when the dialog was dismissed.
                 await confirmRemoveDialog.ShowAsync();
+                RequiresPinToggleSwitch.IsOn = RequiresPinCode;
             }
         }
 

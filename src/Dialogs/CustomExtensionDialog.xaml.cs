@@ -33,10 +33,11 @@ namespace WinKee.Dialogs
             {
                 WarningTextBlock.Visibility = Visibility.Visible;
                 args.Cancel = true;
+                return;
             }
 
-            // Distinct compares case-sensitively, so "PDF" and "pdf" both remain. This also runs
-            // when the dialog was cancelled above.
+            // Distinct compares case-sensitively, so "PDF" and "pdf" both remain. Rejected input
+            // never reaches this point.
             ExtensionStrings = extensions.Distinct().ToArray();
         }
 

@@ -25,13 +25,11 @@ namespace WinKee.Dialogs
             }
             else
             {
+                // Cancelling keeps the dialog open so the user can retype. Cancel is set before the
+                // awaited message, while the dialog still waits for the handler to return.
+                args.Cancel = true;
                 MessageDialog dialog = new MessageDialog("The password and password confirmation do not match.", "Password mismatch");
                 await dialog.ShowAsync();
-
-                // Cancelling keeps the dialog open so the user can retype. Cancel is set after the
-                // awaited message, once the handler has already yielded; without a deferral the
-                // dialog may not see it.
-                args.Cancel = true;
             }
         }
 

@@ -210,16 +210,16 @@ namespace WinKee.Pages
             Application.Current.Exit();
         }
 
-        private void NavigationHelperLoadState(object sender, LoadStateEventArgs e)
+        private async void NavigationHelperLoadState(object sender, LoadStateEventArgs e)
         {
             var rootGroupSerialized = e.NavigationParameter as string;
 
             if (string.IsNullOrEmpty(rootGroupSerialized))
             {
                 var dialog = new MessageDialog("No database provided on navigation to DatabasePage. Application will terminate.");
-                // Waiting on the dialog blocks until it is dismissed, so the exit happens only
-                // after the user has seen the message.
-                dialog.ShowAsync().AsTask().Wait();
+                // Awaiting the dialog keeps the UI thread free to show it, and the exit happens
+                // only after the user has dismissed it.
+                await dialog.ShowAsync();
                 Application.Current.Exit();
                 return;
             }

@@ -283,7 +283,9 @@ namespace WinKee.Pages
                         KeyfileName = args.Files[0].Name;
                         KeyfilePath = args.Files[0].Path;
                         // The key file stream stays open for later unlock attempts; OpenAction
-                        // seeks it back to 0 before each use.
+                        // seeks it back to 0 before each use. A key file picked before is released.
+                        if (KeyfileStream != null)
+                            KeyfileStream.Dispose();
                         KeyfileStream = await args.Files[0].OpenAsync(FileAccessMode.Read);
                         IsRemoveKeyfileVisible = Visibility.Visible;
                         break;
@@ -348,9 +350,9 @@ namespace WinKee.Pages
 
                 // Worked example: a header with 60000 rounds gives 60000 / 10000 = 6, and an
                 // average of 500000 ticks per 10000 rounds gives 3000000 ticks, so 0.3 seconds.
-                // The division is between two longs and truncates, so fewer rounds than
-                // KeyBenchmarkRounds yields zero.
-                var t = new TimeSpan(KeyTransformationRounds / KeyBenchmarkRounds * (keyBenchmarkStopwatch.Elapsed.Ticks / 10));
+                // The rounds ratio is divided as a double, so fewer rounds than KeyBenchmarkRounds
+                // give a fraction of the benchmark time rather than zero.
+                var t = new TimeSpan((long)((double)KeyTransformationRounds / KeyBenchmarkRounds * (keyBenchmarkStopwatch.Elapsed.Ticks / 10)));
                 var totalSeconds = t.TotalSeconds;
                 // Adds ten percent on top of the measured estimate and rounds to two decimals, so
                 // 2.0 seconds is shown as 2.2.
@@ -709,11 +711,12 @@ namespace WinKee.Pages
         }
 
         /// <summary>
-        /// Only the reference is dropped here; the key file stream itself is not disposed by this
-        /// method.
+        /// The key file stream is released before the reference is dropped.
         /// </summary>
         private void RemoveKeyfileAction()
         {
+            if (KeyfileStream != null)
+                KeyfileStream.Dispose();
             KeyfileStream = null;
             KeyfileName = string.Empty;
             KeyfilePath = string.Empty;

@@ -123,7 +123,7 @@ namespace WinKee.Pages
                 var removeConfirmDialog = new MessageDialog("Are you sure you want to remove the application password?", "WinKee - remove app password");
                 // The stored PIN is removed only in the "yes" callback; until then RequiresPinCode
                 // stays true, so the setting is unchanged if the dialog is dismissed without a
-                // choice.
+                // choice, and the switch is then set back to match it.
                 removeConfirmDialog.Commands.Add(new UICommand("yes", (command) =>
                 {
                     var settings = ApplicationData.Current.LocalSettings;
@@ -136,6 +136,7 @@ namespace WinKee.Pages
                 // RequiresPinCode is still true.
                 removeConfirmDialog.Commands.Add(new UICommand("no", (command) => this.RequiresPinToggleSwitch.IsOn = true));
                 await removeConfirmDialog.ShowAsync();
+                this.RequiresPinToggleSwitch.IsOn = this.RequiresPinCode;
             }
         }
 

@@ -1,9 +1,21 @@
-// Stand-in for the Windows Phone 8.1 SDK: Windows.Security.Cryptography.Core's key derivation,
-// PBKDF2-SHA256 through System.Security.Cryptography.
+// Stand-in for the Windows Phone 8.1 SDK: Windows.Security.Cryptography's random buffers and
+// Windows.Security.Cryptography.Core's key derivation, PBKDF2-SHA256 through
+// System.Security.Cryptography.
 using System;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.Cryptography;
 using Windows.Storage.Streams;
+
+namespace Windows.Security.Cryptography
+{
+    public static class CryptographicBuffer
+    {
+        public static IBuffer GenerateRandom(uint length)
+        {
+            return RandomNumberGenerator.GetBytes((int)length).AsBuffer();
+        }
+    }
+}
 
 namespace Windows.Security.Cryptography.DataProtection
 {

@@ -92,7 +92,7 @@ namespace WinKee.Tests
         public void Job15FileOpenedFromAnotherApp()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), "open Data/demo.kdbx", "type PasswordBox demo", "tap Accept", "wait");
-            Assert.Contains("  demo.kdbx\n  <temporary path>\n  6000\n  0\n  [PasswordBox: ]\n", phone.After("open Data/demo.kdbx"));
+            Assert.Matches("  demo.kdbx\n  <temporary path>\n  6000\n  [0-9.]+\n  \\[PasswordBox: \\]\n", phone.After("open Data/demo.kdbx"));
             Assert.Contains("== WinKee.Pages.DatabasePage ==", phone.After("wait"));
         }
     }
@@ -216,6 +216,8 @@ namespace WinKee.Tests
             Assert.Equal("(Application.Exit: the app closed)\n", wrong.After("tap ok"));
             Phone cancel = Phone.Run(Phone.NewAppData(), Phone.Unlock, SetPin, "suspend", "resume", "tap cancel");
             Assert.Equal("(Application.Exit: the app closed)\n", cancel.After("tap cancel"));
+            Phone opened = Phone.Run(Phone.NewAppData(), Phone.Unlock, SetPin, "suspend", "resume", "open Data/demo.kdbx", "type password 1234", "tap ok");
+            Assert.Contains("  demo.kdbx\n  <temporary path>\n", opened.After("tap ok"));
         }
 
         [Fact]
@@ -226,6 +228,8 @@ namespace WinKee.Tests
             Phone phone = Phone.Run(appData, "tap list");
             Assert.Contains("== WinKee.Pages.DatabasePage ==\n  /Work\n  - Deep\n  - Server\n", phone.First);
             Assert.Contains("  [SearchBox: al]\n  # M\n  - Mail\napp bar", phone.After("tap list"));
+            Phone.Run(appData, Phone.Unlock, "suspend");
+            Assert.StartsWith("== WinKee.Pages.MainPage ==", Phone.Run(appData).First);
         }
 
         [Fact]

@@ -25,6 +25,9 @@ namespace WinKee.Tests
             Assert.NotEqual("1234", stored);
             Assert.True(PasswordSecurity.VerifyAppPassword("1234", stored));
             Assert.False(PasswordSecurity.VerifyAppPassword("1235", stored));
+            Assert.NotEqual(stored, PasswordSecurity.ProtectAppPassword("1234"));
+            // A PIN stored before each one got its own salt still opens the app.
+            Assert.True(PasswordSecurity.VerifyAppPassword("1234", "n59QJEf93LOIvt5vrp9eoS4e0AIqmNEdQ1DM7Kbj1os="));
         }
 
         [Theory]
