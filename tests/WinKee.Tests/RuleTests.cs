@@ -1,4 +1,4 @@
-// In-process tests of the rules the jobs rest on: the app PIN, password strength, entry colours, page state.
+// In-process tests of the rules the app rests on: the app PIN, password strength, entry colours, page state.
 using System;
 using System.Linq;
 using KeePassLib;

@@ -1,4 +1,4 @@
-// One test per job of the plan, each run as the program runs: the app on the text phone, driven by its commands.
+// What the app does, each run as the program runs: the app on the text phone, driven by its commands.
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -6,10 +6,10 @@ using Xunit;
 
 namespace WinKee.Tests
 {
-    public class StartJobTests
+    public class StartPageTests
     {
         [Fact]
-        public void Job01StartShowsPickerAndRecentFiles()
+        public void StartShowsPickerAndRecentFiles()
         {
             string appData = Phone.NewAppData();
             Phone phone = Phone.Run(appData, Phone.Unlock, "tap settings", "tap UseMRUToggleSwitch", "back",
@@ -21,7 +21,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job02PickShowsFileAndOffersUnlock()
+        public void PickShowsFileAndOffersUnlock()
         {
             string screen = Phone.Run(Phone.NewAppData(), "tap OpenFile", "pick Data/slow.kdbx").After("pick Data/slow.kdbx");
             string path = Path.Combine(AppContext.BaseDirectory, "Data", "slow.kdbx");
@@ -30,7 +30,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job04KeyFileAddedAndRemoved()
+        public void KeyFileAddedAndRemoved()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), "tap OpenFile", "pick Data/keyfile.kdbx", "tap Add", "pick Data/keyfile.key",
                 "tap Remove", "type PasswordBox demo", "tap Accept", "wait", "tap OK", "tap Add", "pick Data/keyfile.key", "tap Accept", "wait",
@@ -44,7 +44,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job05UnlockErrorsHaveTheirMessagesAndReport()
+        public void UnlockErrorsHaveTheirMessagesAndReport()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), "tap OpenFile", "pick Data/demo.kdbx", "tap Accept", "tap OK",
                 "type PasswordBox wrong", "tap Accept", "wait", "tap OK", "tap OpenFile", "pick Data/notadb.txt", "tap Report",
@@ -58,7 +58,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job06ShowPasswordSwapsTheBoxes()
+        public void ShowPasswordSwapsTheBoxes()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), "tap OpenFile", "pick Data/demo.kdbx", "type PasswordBox wrong",
                 "tap DisplayPasswordCheckBox", "type PasswordTextBox demo", "tap Accept", "wait");
@@ -68,7 +68,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job07UnlockCanBeCancelled()
+        public void UnlockCanBeCancelled()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), "tap OpenFile", "pick Data/slow.kdbx", "type PasswordBox demo",
                 "tap Accept", "tap Cancel", "wait");
@@ -78,7 +78,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job08RecentFileOpensByTap()
+        public void RecentFileOpensByTap()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "tap settings", "tap UseMRUToggleSwitch", "back",
                 "tap switch database", "tap Yes", Phone.Unlock, "tap switch database", "tap Yes",
@@ -89,7 +89,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job15FileOpenedFromAnotherApp()
+        public void FileOpenedFromAnotherApp()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), "open Data/demo.kdbx", "type PasswordBox demo", "tap Accept", "wait");
             Assert.Matches("  demo.kdbx\n  <temporary path>\n  6000\n  [0-9.]+\n  \\[PasswordBox: \\]\n", phone.After("open Data/demo.kdbx"));
@@ -97,10 +97,10 @@ namespace WinKee.Tests
         }
     }
 
-    public class DatabaseJobTests
+    public class DatabasePageTests
     {
         [Fact]
-        public void Job03UnlockListsEntriesByLetter()
+        public void UnlockListsEntriesByLetter()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), "tap OpenFile", "pick Data/demo.kdbx", "type PasswordBox demo", "enter PasswordBox", "wait");
             Assert.Equal("== WinKee.Pages.DatabasePage ==\n  [SearchBox: ]\n  # \n  - (no title)\n  # B\n  - bank\n  # M\n  - Mail\n"
@@ -109,7 +109,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job09SearchClearAndJumpList()
+        public void SearchClearAndJumpList()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "type SearchBox BOB", "type SearchBox zet", "tap clear", "tap B", "tap Z");
             Assert.Contains("  [SearchBox: BOB]\n  # B\n  - bank\napp bar", phone.After("type SearchBox BOB"));
@@ -120,7 +120,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job10FolderViewBrowsesAndIsRemembered()
+        public void FolderViewBrowsesAndIsRemembered()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "tap folders", "tap Work", "tap Deep", "back",
                 "tap switch database", "tap Yes", Phone.Unlock);
@@ -131,7 +131,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job11EntryDetailsCopyAndWarning()
+        public void EntryDetailsCopyAndWarning()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "tap Mail", "tap copy user name", "tap copy password", "tap security warning");
             Assert.Contains("== WinKee.Pages.EntryDetails ==\n  Mail\n  user name\n  [UsernameTextBox: alice]\n  password\n"
@@ -144,7 +144,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job12SwitchAsksAndLockCloses()
+        public void SwitchAsksAndLockCloses()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "tap switch database", "tap No", "tap switch database", "tap Yes",
                 Phone.Unlock, "tap lock");
@@ -156,19 +156,19 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job17AboutShowsVersion()
+        public void AboutShowsVersion()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), "tap about");
             Assert.Contains("== WinKee.Pages.AboutPage ==\n  WinKee\n  version\n  1.0.0.0\n", phone.After("tap about"));
         }
     }
 
-    public class AppJobTests
+    public class SettingsAndLifecycleTests
     {
         private const string SetPin = "tap settings\ntap RequiresPinToggleSwitch\ntype pin 1234\ntype pinReentry 1234\ntap ok\nback";
 
         [Fact]
-        public void Job13SettingsPinOnMismatchAndOff()
+        public void SettingsPinOnMismatchAndOff()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "tap settings", "tap RequiresPinToggleSwitch", "type pin 1234",
                 "type pinReentry 1235", "tap ok", "tap close", "type pinReentry 1234",
@@ -185,7 +185,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job13SettingsUserNamesAndColoursInList()
+        public void SettingsUserNamesAndColoursInList()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "tap settings", "tap DisplayUsernameInListToggleSwitch", "back",
                 "tap settings", "tap UseColorsInListToggleSwitch", "back");
@@ -194,7 +194,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job13SettingsRecentFilesOffAndClear()
+        public void SettingsRecentFilesOffAndClear()
         {
             Phone phone = Phone.Run(Phone.NewAppData(), Phone.Unlock, "tap settings", "tap UseMRUToggleSwitch", "back",
                 "tap switch database", "tap Yes", Phone.Unlock, "tap settings", "tap clear recent files", "back", "tap switch database", "tap Yes",
@@ -205,7 +205,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job14ResumeAsksForPin()
+        public void ResumeAsksForPin()
         {
             Phone right = Phone.Run(Phone.NewAppData(), Phone.Unlock, SetPin, "suspend", "resume", "type password 1234", "tap ok");
             Assert.Contains("== dialog ==\n  [password: ]\n  [ok] [cancel]", right.After("resume"));
@@ -221,7 +221,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job16TerminatedAppComesBackWithFilterAndFolder()
+        public void TerminatedAppComesBackWithFilterAndFolder()
         {
             string appData = Phone.NewAppData();
             Phone.Run(appData, Phone.Unlock, "type SearchBox al", "tap folders", "tap Work", "suspend", "terminate");
@@ -233,7 +233,7 @@ namespace WinKee.Tests
         }
 
         [Fact]
-        public void Job18BackButton()
+        public void BackButton()
         {
             Phone start = Phone.Run(Phone.NewAppData(), "back");
             Assert.Equal("(Application.Exit: the app closed)\n", start.After("back"));
