@@ -98,7 +98,7 @@ namespace WinKee
                 RootFrame.Navigate(typeof(Pages.MainPage), e.Arguments);
             }
 
-            // Type to suspension list warning.
+            // Types that the saved session state may hold.
             SuspensionManager.KnownTypes.Add(typeof(PasswordEntry));
             SuspensionManager.KnownTypes.Add(typeof(List<PasswordEntry>));
             
@@ -182,11 +182,11 @@ namespace WinKee
 
         private void App_OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            var d = new MessageDialog(string.Format("Unexpected exception: {0}",
+            var dialog = new MessageDialog(string.Format("Unexpected exception: {0}",
                 e.Exception.GetBaseException().Message), "Error");
-            d.Commands.Add(new UICommand("OK"));
-            d.Commands.Add(new UICommand("Report", async command => await ReportException(e.Exception)));
-            d.ShowAsync();
+            dialog.Commands.Add(new UICommand("OK"));
+            dialog.Commands.Add(new UICommand("Report", async command => await ReportException(e.Exception)));
+            dialog.ShowAsync();
             // Marking the exception as handled keeps the app running while the dialog offers to
             // report it.
             e.Handled = true;
@@ -204,7 +204,7 @@ namespace WinKee
 
             var mail = new EmailMessage()
             {
-                Subject = ("WinKee Error Report"),
+                Subject = "WinKee Error Report",
                 Body = message
             };
             mail.To.Add(new EmailRecipient("crash-reports@mail.example"));

@@ -159,8 +159,8 @@ namespace WinKee
         private async void NavigationHelperLoadState(object sender, LoadStateEventArgs e)
         {
             // Retrieve database
-            var db = e.NavigationParameter as string;
-            if (string.IsNullOrEmpty(db))
+            var entriesData = e.NavigationParameter as string;
+            if (string.IsNullOrEmpty(entriesData))
             {
                 // Awaiting the dialog keeps Exit from running before the user has seen the message,
                 // without blocking the UI thread that shows it.
@@ -169,18 +169,17 @@ namespace WinKee
                 return;
             }
 
-            var list = Serialization.Deserialize<List<PasswordEntry>>(db);
             // AddRange appends, so the collection must be empty on arrival; LockAction and
             // LockDatabase clear it before leaving.
-            originalCollection.AddRange(list);
+            originalCollection.AddRange(Serialization.Deserialize<List<PasswordEntry>>(entriesData));
             // Restore search string if the page is in the stack
             if (e.PageState != null)
             {
-                object tmp;
-                e.PageState.TryGetValue("Filter", out tmp);
+                object filter;
+                e.PageState.TryGetValue("Filter", out filter);
                 // The backing field is set directly so filtering runs once below, after the
                 // entries are in place.
-                searchString = tmp as string;
+                searchString = filter as string;
             }
             FilterCollection();
         }

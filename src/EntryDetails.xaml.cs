@@ -43,8 +43,8 @@ namespace WinKee
         {
             var loader = new ResourceLoader();
             string content = loader.GetString("TaskManagerSecurityWarning");
-            MessageDialog d = new MessageDialog(content);
-            await d.ShowAsync();
+            MessageDialog dialog = new MessageDialog(content);
+            await dialog.ShowAsync();
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -138,13 +138,13 @@ namespace WinKee
         /// session. The state will be null the first time a page is visited.</param>
         private async void NavigationHelperLoadState(object sender, LoadStateEventArgs e)
         {
-            var entryName = e.NavigationParameter as string;
+            var entryData = e.NavigationParameter as string;
             // Both null and an empty string count as no entry; a non-string parameter also lands
             // here because the cast yields null.
-            if (string.IsNullOrEmpty(entryName))
+            if (string.IsNullOrEmpty(entryData))
             {
-                var d = new MessageDialog("No entry provided to display. Going back.");
-                await d.ShowAsync();
+                var dialog = new MessageDialog("No entry provided to display. Going back.");
+                await dialog.ShowAsync();
 
                 // This navigates forward to a new MainPage rather than going back, so the details
                 // page stays in the back stack.
@@ -156,9 +156,7 @@ namespace WinKee
 
             // The navigation parameter is the serialized entry text, not a lookup key, so the page
             // depends on nothing outside what navigation passed in.
-            var newEntry = Serialization.Deserialize<PasswordEntry>(entryName);
-
-            this.Entry = newEntry;
+            this.Entry = Serialization.Deserialize<PasswordEntry>(entryData);
         }
 
         /// <summary>

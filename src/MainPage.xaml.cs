@@ -343,7 +343,7 @@ namespace WinKee
             {
                 stopwatch.Start();
                 // perform 10,000 AES-256 ECB encryption operations on a fake 32-byte key and seed
-                CompositeKey.TransformKeyManaged(new byte[32], new byte[32], (ulong)KeyBenchmarkRounds, CancellationToken.None);
+                CompositeKey.TransformKeyManaged(new byte[32], new byte[32], KeyBenchmarkRounds, CancellationToken.None);
                 stopwatch.Stop();
             }
             try
@@ -376,7 +376,7 @@ namespace WinKee
             {
                 // The returned task is not awaited, so this method returns while the error dialog
                 // is still open. Unlock stays hidden on this path.
-                var handling = HandleException(thrownException);
+                HandleException(thrownException);
             }
         }
         public double EstimatedOpeningTime

@@ -21,8 +21,8 @@ namespace WinKee
 
             // This holds the value SettingsPage stored through ProtectAppPassword when the PIN was
             // set.
-            string PinSecurityTag = (string)Windows.Storage.ApplicationData.Current.LocalSettings.Values[Definitions.PinContentKey];
-            bool accessGranted = PasswordSecurity.VerifyAppPassword(this.password.Password, PinSecurityTag);
+            string storedPinHash = (string)Windows.Storage.ApplicationData.Current.LocalSettings.Values[Definitions.PinContentKey];
+            bool accessGranted = PasswordSecurity.VerifyAppPassword(this.password.Password, storedPinHash);
             if (accessGranted) { return; }
 
             // Cancelling keeps the dialog open after a wrong PIN, so the user can try again.

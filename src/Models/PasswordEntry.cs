@@ -157,7 +157,7 @@ namespace WinKee.Models
 
                 // Scales to 0..1 against 128 bits and caps at 1; for example 96 bits gives 0.75,
                 // 200 bits gives 1.0.
-                return Math.Min((uint)this.entropy.Value / 128.0, 1.0);
+                return Math.Min(this.entropy.Value / 128.0, 1.0);
             }
         }
 

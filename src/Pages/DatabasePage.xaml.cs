@@ -136,8 +136,7 @@ namespace WinKee.Pages
             // Pop the current folder, then show the parent now on top; the stack keeps at least
             // the root after this.
             folderNavigationStack.Pop();
-            var peekingParentGroup = folderNavigationStack.Peek();
-            SetCurrentItems(peekingParentGroup);
+            SetCurrentItems(folderNavigationStack.Peek());
             SetBreadcrumb();
         }
 
@@ -275,8 +274,7 @@ namespace WinKee.Pages
                 }
                 // The first saved element is the folder that was open, so the view returns to it
                 // rather than to the root.
-                var top = folderGroups[0];
-                SetCurrentItems(top);
+                SetCurrentItems(folderGroups[0]);
             }
 
             // The lists show user names and entry colours only when the settings are on.
@@ -406,19 +404,19 @@ namespace WinKee.Pages
 
         private void FolderListItemClick(object sender, ItemClickEventArgs e)
         {
-            var pw = e.ClickedItem as PasswordGroup;
-            if (pw != null)
+            var group = e.ClickedItem as PasswordGroup;
+            if (group != null)
             {
-                folderNavigationStack.Push(pw);
-                SetCurrentItems(pw);
+                folderNavigationStack.Push(group);
+                SetCurrentItems(group);
                 SetBreadcrumb();
                 return;
             }
 
-            var pe = e.ClickedItem as PasswordEntry;
-            if (pe != null)
+            var entry = e.ClickedItem as PasswordEntry;
+            if (entry != null)
             {
-                Frame.Navigate(typeof(EntryDetails), Serialization.Serialize(pe));
+                Frame.Navigate(typeof(EntryDetails), Serialization.Serialize(entry));
             }
         }
 

@@ -128,8 +128,8 @@ namespace WinKee.Pages
             // page instead of seeing an empty page.
             if (string.IsNullOrEmpty(entryData))
             {
-                MessageDialog md = new MessageDialog("No entry provided to display. Going back.");
-                await md.ShowAsync();
+                MessageDialog dialog = new MessageDialog("No entry provided to display. Going back.");
+                await dialog.ShowAsync();
 
                 Frame.Navigate(typeof(MainPage));
                 // Return is required so deserialization is never attempted on a null or empty

@@ -276,8 +276,7 @@ namespace WinKee.Pages
                 switch (operation)
                 {
                     case "SelectDB":
-                        var file = args.Files[0];
-                        await ProcessDatabaseSelection(file);
+                        await ProcessDatabaseSelection(args.Files[0]);
                         break;
                     case "AddKeyfiles":
                         KeyfileName = args.Files[0].Name;
@@ -352,8 +351,7 @@ namespace WinKee.Pages
                 // average of 500000 ticks per 10000 rounds gives 3000000 ticks, so 0.3 seconds.
                 // The rounds ratio is divided as a double, so fewer rounds than KeyBenchmarkRounds
                 // give a fraction of the benchmark time rather than zero.
-                var t = new TimeSpan((long)((double)KeyTransformationRounds / KeyBenchmarkRounds * (keyBenchmarkStopwatch.Elapsed.Ticks / 10)));
-                var totalSeconds = t.TotalSeconds;
+                var totalSeconds = new TimeSpan((long)((double)KeyTransformationRounds / KeyBenchmarkRounds * (keyBenchmarkStopwatch.Elapsed.Ticks / 10))).TotalSeconds;
                 // Adds ten percent on top of the measured estimate and rounds to two decimals, so
                 // 2.0 seconds is shown as 2.2.
                 EstimatedOpeningTime = Math.Round(totalSeconds + totalSeconds/10, 2);
@@ -404,14 +402,14 @@ namespace WinKee.Pages
             // If we've been resumed, we should also be resumed with a parameter
             // which contains the file and keyfile that we were working on. Change
             // the page state to indicate that we're expecting a password.
-            var prm = e.Parameter as string;
+            var parameter = e.Parameter as string;
             // The parameter is expected as the file name, a '|', then the whole database file as
             // Base64. Without a parameter the page starts in the plain picker state.
-            if (!string.IsNullOrEmpty(prm))
+            if (!string.IsNullOrEmpty(parameter))
             {
                 // Get the two file parameters, split at the last '|' as App writes them
-                var split = prm.LastIndexOf('|');
-                var arr = new[] { prm.Substring(0, split), prm.Substring(split + 1) };
+                var separatorIndex = parameter.LastIndexOf('|');
+                var parameters = new[] { parameter.Substring(0, separatorIndex), parameter.Substring(separatorIndex + 1) };
                 IsAddKeyfileVisible = Visibility.Visible;
                 IsUnlockVisible = Visibility.Visible;
 
@@ -419,9 +417,9 @@ namespace WinKee.Pages
                 var tempFile = ApplicationData.Current.TemporaryFolder.CreateFileAsync("temporary.kdbx", CreationCollisionOption.ReplaceExisting).AsTask().Result;
                 // Each resume replaces the same temporary file, so only one resumed database
                 // exists at a time.
-                FileIO.WriteBytesAsync(tempFile, Convert.FromBase64String(arr[1])).AsTask().Wait();
+                FileIO.WriteBytesAsync(tempFile, Convert.FromBase64String(parameters[1])).AsTask().Wait();
                 SelectedFilePath = "<temporary path>";
-                SelectedFileName = arr[0];
+                SelectedFileName = parameters[0];
                 FileStream = tempFile.OpenAsync(FileAccessMode.Read).AsTask().Result;
 
                 DisplayPassword = false;
@@ -647,7 +645,7 @@ namespace WinKee.Pages
         /// </summary>
         private static PasswordGroup ParseGroup(PwGroup group, bool recycleBinEnabled, PwUuid recycleBinUuid)
         {
-            var toRet = new PasswordGroup(group)
+            return new PasswordGroup(group)
             {
                 Groups = group.Groups
                     .Where(g => !recycleBinEnabled || !g.Uuid.Equals(recycleBinUuid))
@@ -655,7 +653,6 @@ namespace WinKee.Pages
                     .OrderBy(g => g.GroupName)
                     .ToList()
             };
-            return toRet;
         }
 
         private static async Task HandleException(Exception thrownException)
