@@ -308,7 +308,7 @@ namespace WinKee
             string currentOperation = args.ContinuationData["Operation"] as string;
             switch (currentOperation)
             {
-                case ("SelectDB"):
+                case "SelectDB":
                     VisualStateManager.GoToState(this, "FileOpenStatePass", true);
                     var newFile = args.Files[0];
                     IsAddKeyfileVisible = Visibility.Visible;
@@ -325,7 +325,7 @@ namespace WinKee
                     OpenDatabaseStream();
                     break;
 
-                case ("AddKeyfiles"):
+                case "AddKeyfiles":
                     KeyfileName = args.Files[0].Name;
                     KeyfilePath = args.Files[0].Path;
                     if (KeyfileStream != null)
