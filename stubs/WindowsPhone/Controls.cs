@@ -320,7 +320,7 @@ namespace Windows.UI.Xaml.Controls
 
         internal override IEnumerable<FrameworkElement> ChildElements()
         {
-            return ((IList<UIElement>)Children).OfType<FrameworkElement>();
+            return Children.OfType<FrameworkElement>();
         }
     }
 
